@@ -1,0 +1,118 @@
+using Serilog;
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace RoboCylinderManager.Client
+{
+    /// <summary>
+    /// Adds a request/response exchange that lets only one exchange run at a time on the shared
+    /// stream.
+    /// </summary>
+    public class RobotClient : ClientConnectionHandler
+    {
+        private readonly SemaphoreSlim _semaphore = new(1);
+
+        public RobotClient(string target, int targetPort) : base(target, targetPort) { }
+
+        public async Task<string> SendReceiveStringAsync(string txString)
+        {
+            return await SendReceiveStringAsync(txString, txString.Length);
+        }
+
+        public async Task<string> SendReceiveStringAsync(string txString, int rxLength, int timeoutMs = 500, int retries = 3)
+        {
+            // The wait result is ignored, so after the timeout the exchange proceeds without the
+            // lock and still releases it afterwards.
+            await _semaphore.WaitAsync(timeoutMs);
+            try
+            {
+                return await TrySendReceiveAsync(txString, rxLength, timeoutMs, retries);
+            }
+            finally
+            {
+                _semaphore.Release();
+            }
+        }
+
+        public async Task SendStringAsync(string txString)
+        {
+            var txData = Encoding.UTF8.GetBytes(txString);
+            await SendByteArrayAsync(txData);
+        }
+
+        async private Task SendByteArrayAsync(byte[] txData)
+        {
+            try
+            {
+                await stream.WriteAsync(txData);
+            }
+            catch (IOException ex)
+            {
+                // A write failure triggers a reconnect, but the message is not resent here.
+                Log.Error(ex, "Connection lost, Retrying connection...");
+                await TcpConnectAsync(timeoutMs: 1000);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Stream is not writable");
+            }
+        }
+
+
+        async private Task<string> TrySendReceiveAsync(string txString, int txLength, int timeoutMs = 1000, int retries = 3)
+        {
+            // Only timeouts are retried, each after a reconnect; other exceptions propagate at
+            // once.
+            for (int i = 0; i < retries; i++)
+            {
+                try
+                {
+                    await SendStringAsync(txString);
+                    return await ReadStringAsync(txLength, timeoutMs);
+                }
+                catch (TimeoutException ex)
+                {
+                    Log.Error(ex, "Robot response timed out");
+                    Log.Information("Attempting new connection");
+                    await TcpConnectAsync(timeoutMs: 1000);
+                }
+            }
+
+            throw new Exception("Failed to get response from serial");
+        }
+
+        async private Task<string> ReadStringAsync(int length = 64, int timeoutMs = 1000)
+        {
+            var buffer = await ReadBufferAsync(timeoutMs);
+            // The reply is cut to the requested length from a 1024-byte buffer; a length above
+            // 1024 throws.
+            return Encoding.ASCII.GetString(buffer, 0, length);
+        }
+
+        async private Task<byte[]> ReadBufferAsync(int timeoutMs = 1000)
+        {
+            byte[] buffer = new byte[1024];
+            int totalRead = 0;
+            var timeout = TimeSpan.FromMilliseconds(timeoutMs);
+
+            using var cts = new CancellationTokenSource(timeout);
+            try
+            {
+                // A single read is made, so a reply split across packets returns only its first
+                // part, padded with zeros.
+                if (await stream.ReadAsync(buffer.AsMemory(totalRead, buffer.Length - totalRead), cts.Token) == 0)
+                    throw new Exception("Disconnected");
+            }
+            catch (OperationCanceledException)
+            {
+                throw new TimeoutException("Read timed out");
+            }
+
+            return buffer;
+        }
+    }
+}
