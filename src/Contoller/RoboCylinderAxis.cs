@@ -1,5 +1,4 @@
-using GALMEZA.Hardware.Devices;
-using GALMEZA.Hardware.UI;
+using IDEA.Hardware.Devices;
 using RoboCylinderManager.Client;
 using RoboCylinderManager.Enums;
 using RoboCylinderManager.Helpers;

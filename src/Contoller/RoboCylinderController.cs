@@ -1,11 +1,8 @@
-using GALMEZA.CommonModels;
-using GALMEZA.Hardware.Devices;
-using GALMEZA.Hardware.Devices.SystemIO;
-using GALMEZA.Hardware.UI;
+using IDEA.CommonModels;
+using IDEA.Hardware.Devices;
 using RoboCylinderManager.Client;
 using RoboCylinderManager.Enums;
 using RoboCylinderManager.Helpers;
-using RoboCylinderManager.Interfaces;
 using RoboCylinderManager.Models.Exceptions;
 using Serilog;
 using System;
@@ -122,22 +119,22 @@ namespace RoboCylinderManager.Contoller
         /// </summary>
         public async Task GoHomeAsync()
         {
-            await RegisterManipulator.UnsetSetAsync(robotClient, 0, RegisterAddress.HOME, withResponse: false);
+            await RegisterManipulator.UnsetSetAsync(robotClient, 0, RegisterAddress.HOME, receive: false);
         }
 
         public async Task ResetAlarmsAsync()
         {
-            await RegisterManipulator.UnsetSetAsync(robotClient, 0, RegisterAddress.ALRS, withResponse: false);
+            await RegisterManipulator.UnsetSetAsync(robotClient, 0, RegisterAddress.ALRS, receive: false);
         }
 
         public async Task ServoOnAsync(bool state)
         {
             if (state)
             {
-                await RegisterManipulator.UnsetSetAsync(robotClient, 0, RegisterAddress.SON, withResponse: false);
+                await RegisterManipulator.UnsetSetAsync(robotClient, 0, RegisterAddress.SON, receive: false);
                 return;
             }
-            await RegisterManipulator.SetUnsetAsync(robotClient, 0, RegisterAddress.SON, withResponse: false);
+            await RegisterManipulator.SetUnsetAsync(robotClient, 0, RegisterAddress.SON, receive: false);
         }
 
         /// <summary>

@@ -71,7 +71,7 @@ internal static class RegisterManipulator
     /// Returns all requested registers' hex as one integer, so more than 2 registers (8 hex digits)
     /// overflows Convert.ToInt32.
     /// </summary>
-    public static async Task<int> ReadIntRegAsync(RobotClient robotClient, int axisNumber, RegisterAddress addr, int numberOfRegs)
+    public static async Task<int> ReadIntRegAsync(RobotClient robotClient, int axisNumber, RegisterAddress addr, int numberOfRegs = 2)
     {
         return Convert.ToInt32(await ReadRegsAsync(robotClient, axisNumber, addr, numberOfRegs), 16);
     }
@@ -94,7 +94,7 @@ internal static class RegisterManipulator
     /// Returns the data hex from a read reply. The reply holds ':'(1) + axis(2) + FC(2) + byte
     /// count(2) before the data, which is why dataOffset is 7, then 4 hex digits per register.
     /// </summary>
-    public static async Task<string> ReadRegsAsync(RobotClient robotClient, int axisNumber, RegisterAddress addr, int numberOfRegs)
+    public static async Task<string> ReadRegsAsync(RobotClient robotClient, int axisNumber, RegisterAddress addr, int numberOfRegs = 1)
     {
         int dataOffset = 7;
         int dataLength = numberOfRegs * 4;
