@@ -35,6 +35,7 @@ namespace RoboCylinderManager.Client
             try
             {
                 await TryTcpConnectAsync(cts);
+                OnConnect();
             }
             catch (OperationCanceledException ex)
             {
@@ -45,9 +46,6 @@ namespace RoboCylinderManager.Client
             {
                 Serilog.Log.Error(ex, "TCP connect error");
             }
-            // Runs even when the connect failed or timed out, so IsConnected becomes true
-            // regardless of the outcome.
-            OnConnect();
         }
 
         public void TcpConnect()
@@ -55,6 +53,7 @@ namespace RoboCylinderManager.Client
             try
             {
                 TryTcpConnect();
+                OnConnect();
             }
             catch (OperationCanceledException ex)
             {
@@ -65,7 +64,6 @@ namespace RoboCylinderManager.Client
             {
                 Serilog.Log.Error(ex, "TCP connect error");
             }
-            OnConnect();
         }
 
         public void TcpDisconnect()
@@ -117,7 +115,7 @@ namespace RoboCylinderManager.Client
                 {
                     OnDisconnect();
                     Serilog.Log.Information("Reconnecting to @ {Target}:{TargetPort}", Target, TargetPort);
-                    // Reconnect allows up to 60 s; afterwards OnConnect marks the link connected
+                    // Reconnect allows up to 60 s; a connect that succeeds marks the link connected
                     // again.
                     await TcpConnectAsync(60000);
                 }

@@ -186,7 +186,7 @@ namespace RoboCylinderManager.Contoller
             {
                 _pauseEvent?.Reset();
                 await Task.Delay(100);
-                RegisterManipulator.SetCoilAsync(robotClient, 0, RegisterAddress.STP).GetAwaiter().GetResult();
+                RegisterManipulator.SetCoilAsync(robotClient, 0, RegisterAddress.STP, receive: false).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -201,7 +201,7 @@ namespace RoboCylinderManager.Contoller
                 // The event is set before the coil is cleared, so waiters resume polling as the
                 // motion restarts.
                 _pauseEvent?.Set();
-                RegisterManipulator.UnsetCoilAsync(robotClient, 0, RegisterAddress.STP).GetAwaiter().GetResult();
+                RegisterManipulator.UnsetCoilAsync(robotClient, 0, RegisterAddress.STP, receive: false).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -214,7 +214,7 @@ namespace RoboCylinderManager.Contoller
             try
             {
                 _pauseEvent?.Reset();
-                RegisterManipulator.SetCoilAsync(robotClient, 0, RegisterAddress.STP).GetAwaiter().GetResult();
+                RegisterManipulator.SetCoilAsync(robotClient, 0, RegisterAddress.STP, receive: false).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -227,7 +227,7 @@ namespace RoboCylinderManager.Contoller
             try
             {
                 _pauseEvent?.Set();
-                RegisterManipulator.UnsetCoilAsync(robotClient, 0, RegisterAddress.STP).GetAwaiter().GetResult();
+                RegisterManipulator.UnsetCoilAsync(robotClient, 0, RegisterAddress.STP, receive: false).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
