@@ -14,6 +14,7 @@ using RoboCylinderManager.Signals;
 using RoboCylinderSim;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -182,7 +183,10 @@ public sealed class JobTests : IDisposable
         Assert.False(await _device.IsAvailableByQuery());
 
         var wait = Task.Run(_device.WaitAvailableAsync);
+        var stopwatch = Stopwatch.StartNew();
         _device.StopRobot();
+        // Axis 0 is the broadcast address, which no reply answers: none is waited for (500 ms).
+        Assert.InRange(stopwatch.ElapsedMilliseconds, 0, 400);
         // Unpaused, the rest of the 50 mm move at 40 mm/s would end well within this delay.
         await Task.Delay(1500);
         Assert.False(wait.IsCompleted);
