@@ -71,6 +71,7 @@ namespace RoboCylinderManager.Client
             try
             {
                 tcpClient.Dispose();
+                OnDisconnect();
             }
             catch
             {
@@ -132,7 +133,7 @@ namespace RoboCylinderManager.Client
 
         private static void TryPing(string target)
         {
-            var pingSender = new Ping();
+            using var pingSender = new Ping();
 
             PingReply reply = pingSender.Send(target, 4000);
             if (reply.Status != IPStatus.Success)
@@ -145,6 +146,7 @@ namespace RoboCylinderManager.Client
 
         async private Task TryTcpConnectAsync(CancellationTokenSource cts)
         {
+            tcpClient?.Dispose();
             tcpClient = new TcpClient();
             await tcpClient.ConnectAsync(Target, TargetPort, cts.Token);
             stream = tcpClient.GetStream();

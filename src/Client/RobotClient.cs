@@ -25,9 +25,10 @@ namespace RoboCylinderManager.Client
 
         public async Task<string> SendReceiveStringAsync(string txString, int rxLength, int timeoutMs = 500, int retries = 3)
         {
-            // The wait result is ignored, so after the timeout the exchange proceeds without the
-            // lock and still releases it afterwards.
-            await _semaphore.WaitAsync(timeoutMs);
+            if (!await _semaphore.WaitAsync(timeoutMs))
+            {
+                throw new TimeoutException("Another exchange still holds the connection");
+            }
             try
             {
                 return await TrySendReceiveAsync(txString, rxLength, timeoutMs, retries);
@@ -59,6 +60,7 @@ namespace RoboCylinderManager.Client
             catch (Exception ex)
             {
                 Log.Error(ex, "Stream is not writable");
+                throw;
             }
         }
 
@@ -102,10 +104,14 @@ namespace RoboCylinderManager.Client
             using var cts = new CancellationTokenSource(timeout);
             try
             {
-                // A single read is made, so a reply split across packets returns only its first
-                // part, padded with zeros.
-                if (await stream.ReadAsync(buffer.AsMemory(totalRead, buffer.Length - totalRead), cts.Token) == 0)
-                    throw new Exception("Disconnected");
+                // Reads until the frame's closing LF, so a reply split across packets arrives whole.
+                do
+                {
+                    int read = await stream.ReadAsync(buffer.AsMemory(totalRead, buffer.Length - totalRead), cts.Token);
+                    if (read == 0)
+                        throw new Exception("Disconnected");
+                    totalRead += read;
+                } while (buffer[totalRead - 1] != '\n');
             }
             catch (OperationCanceledException)
             {

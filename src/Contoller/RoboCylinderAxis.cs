@@ -149,7 +149,7 @@ namespace RoboCylinderManager.Contoller
             await ReadStatusAsync();
             while (BitManipulator.ReadBit(DSSE, 11))
             {
-                await semaphore?.WaitAsync();
+                await (semaphore?.WaitAsync() ?? Task.CompletedTask);
                 semaphore?.Release();
 
                 await Task.Delay(100);

@@ -25,7 +25,7 @@ namespace RoboCylinderManager.Contoller
         private readonly string deviceAddress;
         private readonly int devicePort;
         private CancellationTokenSource cts;
-        private ManualResetEventSlim _pauseEvent;
+        private ManualResetEventSlim _pauseEvent = new(true);
         private const int responseDelay = 30;
         private readonly List<RoboCylinderAxis> _roboCylinders = new();
 
@@ -102,7 +102,7 @@ namespace RoboCylinderManager.Contoller
             robotClient.TcpDisconnect();
 
             robotClient.StopKeepAlive();
-            if (!robotClient.IsConnected)
+            if (robotClient.IsConnected)
             {
                 return;
             }
@@ -151,7 +151,7 @@ namespace RoboCylinderManager.Contoller
 
         public async Task MoveAxisAsync(int axisNumber, int position , ControlFlag controlFlag = ControlFlag.NONE, int positionBand = 10, int pushPercent = 0)
         {
-            if (axisNumber < -1)
+            if (axisNumber < 0)
             {
                 Log.Error("Axis number cannot be less than 0");
             }
@@ -165,13 +165,12 @@ namespace RoboCylinderManager.Contoller
             catch(InvalidDataException ex)
             {
                 Log.Error(ex, "Position for axis {Axisnumber} is out of range", axisNumber);
-                // Only an out-of-range target is rethrown; any other failure is logged and
-                // swallowed, so callers cannot tell it from success.
                 throw new RoboCylinderOutOfRangeException($"Position for axis {axisNumber} is out of range");
             }
             catch(Exception ex)
             {
                 Log.Error(ex, "Failed moving axis {0}", axisNumber);
+                throw;
             }
             await Task.Delay(100);
         }
@@ -266,8 +265,6 @@ namespace RoboCylinderManager.Contoller
 
         public async Task WaitAvailableAsync()
         {
-            // A fresh event is created per wait, so pauses only affect the wait currently running.
-            _pauseEvent = new ManualResetEventSlim(true);
             foreach (var roboCylinder in _roboCylinders)
             {
                 await roboCylinder.WaitAvailable(_pauseEvent);

@@ -29,9 +29,9 @@ public class RoboCylinderService : DeviceService<RoboCylinderController, RoboCyl
         {
             Thread.Sleep(100);
 
-            // Runs the servo-off call on a worker thread without awaiting it, so its errors don't
-            // reach the catch below. The sleep that follows only gives it time before disconnect.
-            Task.Run(() => controller.ServoOnAsync(false).GetAwaiter().GetResult());
+            // Runs the servo-off call on a worker thread and waits for it, so its errors reach the
+            // catch below.
+            Task.Run(() => controller.ServoOnAsync(false)).GetAwaiter().GetResult();
 
             Thread.Sleep(100);
         }
@@ -82,14 +82,13 @@ public class RoboCylinderService : DeviceService<RoboCylinderController, RoboCyl
     }
 
     /// <summary>
-    /// Copies limit, scale and offset for axes 0 to NumberOfAxes-1. If NumberOfAxes exceeds either
-    /// list, the index error is logged and later axes stay unset.
+    /// Copies limit, scale and offset to every axis of the list the controller was built from.
     /// </summary>
     private static void ApplyAxesConfig(RoboCylinderDescriptor descriptor, RoboCylinderController controller)
     {
         try
         {
-            for (int i = 0; i < descriptor.NumberOfAxes; i++)
+            for (int i = 0; i < descriptor.Axes.Count; i++)
             {
                 controller.RoboCylinders[i].Limitmm = descriptor.Axes[i].Limitmm;
                 controller.RoboCylinders[i].Scale = descriptor.Axes[i].Scale;

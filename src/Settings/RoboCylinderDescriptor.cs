@@ -11,8 +11,7 @@ public class RoboCylinderDescriptor : TcpDeviceDescriptor
     private int _numberOfAxes;
     private List<AxesConfigDescriptor> _axes;
     /// <summary>
-    /// Loop bound used by ApplyAxesConfig. It is stored apart from Axes.Count, so the two can
-    /// disagree.
+    /// Stored apart from Axes.Count, so the two can disagree; the axes come from Axes.
     /// </summary>
     public int NumberOfAxes
     {

@@ -19,18 +19,17 @@ public class RoboCylinderSignals
         try
         {
             await controller.GoToZero();
+            await controller.WaitAvailableAsync();
         }
         catch 
         {
             Log.Information("Robocylinder failed to go to zero position");
         }
 
-        // Runs outside the try, so a failure while waiting stops the signal from being sent.
-        await controller.WaitAvailableAsync();
         stateMachine.SendCustomSignal(20, 0);
     }
     /// <summary>
-    /// Unlike GoToZeroAsync, the wait is inside the try, so signal 20 is sent even when homing or
+    /// As in GoToZeroAsync, the wait is inside the try, so signal 20 is sent even when homing or
     /// waiting fails.
     /// </summary>
     public static async Task ShutdownAsync(RoboCylinderService service, IStateMachine stateMachine)

@@ -25,8 +25,7 @@ public class RoboCylinderTestMethods : TestMethodPackageBase
 
     /// <summary>
     /// Moves the first registered device's axis to the step's "Position", scaled by 100 before
-    /// sending. Only an out-of-range move fails the step; any other error is logged and the step
-    /// still passes.
+    /// sending. The step fails when no device is ready or the move fails.
     /// </summary>
     [TestMethod]
     public virtual StepExecutionResult MoveSingleAxis(StepExecutionInput parameters)
@@ -34,9 +33,7 @@ public class RoboCylinderTestMethods : TestMethodPackageBase
         var service = ServiceManager.GetRegisteredService<RoboCylinderService>();
         var device = service.DevCollection.FirstOrDefault();
 
-        // FirstOrDefault returns null when no device is registered, so this call needs at least
-        // one device.
-        if (!device.CheckSystemStatus())
+        if (device?.CheckSystemStatus() != true)
             return StepExecutionResult.CreateFailedResult("Robot is not ready to move");
 
         int position = parameters.GetStepParameterValue<int>("Position");
@@ -59,6 +56,7 @@ public class RoboCylinderTestMethods : TestMethodPackageBase
         catch (Exception e)
         {
             Serilog.Log.Error(e, "Failed to move robot axis ({AxisAddr})", axisAddr);
+            return StepExecutionResult.CreateFailedResult("Failed to move robot axis");
         }
 
             return StepExecutionResult.CreatePassedResult("");

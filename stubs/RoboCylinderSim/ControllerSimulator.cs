@@ -96,7 +96,6 @@ public sealed class ControllerSimulator : IDisposable
                     var reply = Answer(line);
                     if (reply != null)
                     {
-                        // One write, so the client's single read gets the whole reply.
                         await stream.WriteAsync(Encoding.ASCII.GetBytes(reply), _cts.Token);
                     }
                 }

@@ -15,6 +15,7 @@ using RoboCylinderSim;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -114,7 +115,7 @@ public sealed class JobTests : IDisposable
         var axis = _device.RoboCylinders[1];
         await axis.ServoOn();
         await _device.GoHomeAsync(1);
-        await axis.WaitHome();
+        await axis.WaitHome(null);
         Assert.True(await axis.IsServoOn() && await axis.IsHome());
         await axis.ServoOff();
         Assert.False(await axis.IsServoOn());
@@ -130,6 +131,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal(2500 * 1.5 + 500, await axis.ReadPos());
 
         await Assert.ThrowsAsync<RoboCylinderOutOfRangeException>(() => _device.MoveAxisAsync(0, 6700));
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => _device.MoveAxisAsync(2, 1000));
         axis.SetSpeed(0);
         Assert.Equal(8000, axis.Speed);
     }
@@ -139,8 +141,8 @@ public sealed class JobTests : IDisposable
     {
         ServiceManager.RegisterService(_service);
         var steps = new RoboCylinderTestMethods();
-        Task<StepExecutionResult> Step(int position) =>
-            Task.Run(() => steps.MoveSingleAxis(new StepExecutionInput(new() { ["Position"] = position, ["AxisAddr"] = 0 })));
+        Task<StepExecutionResult> Step(int position, int axis = 0) =>
+            Task.Run(() => steps.MoveSingleAxis(new StepExecutionInput(new() { ["Position"] = position, ["AxisAddr"] = axis })));
 
         var notReady = await Step(25);
         Assert.Equal((false, "Robot is not ready to move"), (notReady.Passed, notReady.Message));
@@ -150,6 +152,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal(4250, await _device.RoboCylinders[0].ReadPos());
         var outOfLimit = await Step(120);
         Assert.Equal((false, "Out of limit movement value"), (outOfLimit.Passed, outOfLimit.Message));
+        Assert.False((await Step(25, axis: 2)).Passed);
     }
 
     [Fact]
@@ -165,10 +168,10 @@ public sealed class JobTests : IDisposable
         Assert.Equal([(20, 0)], stateMachine.Signals);
 
         _device.ServiceDisconnect();
-        await Assert.ThrowsAnyAsync<Exception>(() => RoboCylinderSignals.GoToZeroAsync(_service, stateMachine));
-        Assert.Single(stateMachine.Signals);
-        await RoboCylinderSignals.ShutdownAsync(_service, stateMachine);
+        await RoboCylinderSignals.GoToZeroAsync(_service, stateMachine);
         Assert.Equal(2, stateMachine.Signals.Count);
+        await RoboCylinderSignals.ShutdownAsync(_service, stateMachine);
+        Assert.Equal(3, stateMachine.Signals.Count);
     }
 
     [Fact]
@@ -224,19 +227,37 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task ExchangeRetriesAfterReconnectThenFails()
+    public async Task ExchangesTakeTurnsReadWholeRepliesAndRetryThenFail()
     {
         var client = new RobotClient("127.0.0.1", _controller.Port);
         client.TcpConnect();
         // The controller doesn't answer a frame with a wrong LRC, so each try times out.
-        await Assert.ThrowsAsync<Exception>(() => client.SendReceiveStringAsync(":01050403FF0000\r\n"));
+        var unanswered = client.SendReceiveStringAsync(":01050403FF0000\r\n");
+        // A second exchange gives up rather than share the link while the first one waits.
+        await Assert.ThrowsAsync<TimeoutException>(() => client.SendReceiveStringAsync(":01050403FF00F4\r\n", 17, 100));
+        await Assert.ThrowsAsync<Exception>(() => unanswered);
         Assert.True(client.IsConnected);
         Assert.Equal(":01050403FF00F4\r\n", await client.SendReceiveStringAsync(":01050403FF00F4\r\n"));
         client.TcpDisconnect();
+        Assert.False(client.IsConnected);
+
+        // A reply that comes in two TCP segments, as through a serial gateway.
+        var gateway = new TcpListener(IPAddress.Loopback, 0);
+        gateway.Start();
+        var split = new RobotClient("127.0.0.1", ((IPEndPoint)gateway.LocalEndpoint).Port);
+        split.TcpConnect();
+        using var peer = gateway.AcceptTcpClient();
+        var exchange = split.SendReceiveStringAsync(":01050403FF00F4\r\n");
+        await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes(":01050403"));
+        await Task.Delay(100);
+        await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes("FF00F4\r\n"));
+        Assert.Equal(":01050403FF00F4\r\n", await exchange);
+        split.TcpDisconnect();
+        gateway.Stop();
     }
 
     [Fact]
-    public async Task CloseTurnsEveryServoOffAndDisconnects()
+    public async Task CloseTurnsEveryServoOffAndDisconnectsOrReportsTheError()
     {
         await HomeAsync();
         _service.CloseAll();
@@ -247,5 +268,11 @@ public sealed class JobTests : IDisposable
         {
             Assert.False(await axis.IsServoOn());
         }
+
+        var closeErrors = 0;
+        _service.OnDeviceCloseError += (_, _) => closeErrors++;
+        probe.ServiceDisconnect();
+        _service.CloseAll();
+        Assert.Equal(1, closeErrors);
     }
 }

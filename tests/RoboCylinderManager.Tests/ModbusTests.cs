@@ -16,6 +16,8 @@ public class ModbusTests
         // header 197 + position 205 + band 10 + speed 95 + accel 5 = 512, LRC = 00
         Assert.Equal(":01109900000912000009C40000000A00001F40000500000000" + "00\r\n",
             Modbus.MakeNumericalMoveQuery(1, 2500, 8000, 5, ControlFlag.NONE, 10, 0));
+        Assert.NotEqual(Modbus.MakeNumericalMoveQuery(1, 2500, 8000, 5, ControlFlag.PUSH | ControlFlag.REVERSE, 10, 0),
+            Modbus.MakeNumericalMoveQuery(1, 2500, 8000, 5, ControlFlag.INC, 10, 0));
     }
 
     [Fact]
