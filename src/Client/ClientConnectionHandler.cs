@@ -91,19 +91,19 @@ namespace RoboCylinderManager.Client
         public void StartKeepAlive()
         {
             _cts = new CancellationTokenSource();
-            Task.Run(() => TcpKeepalive(_cts.Token));
+            Task.Run(() => TcpKeepAlive(_cts.Token));
         }
 
-        async private Task TcpKeepalive(CancellationToken cts)
+        async private Task TcpKeepAlive(CancellationToken cancellationToken)
         {
             Serilog.Log.Information("Starting Robocylinder ping keep alive");
-            while (!cts.IsCancellationRequested)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 // While disconnected it waits in 50 ms steps and does not try to reconnect on its
                 // own.
                 if (!IsConnected)
                 {
-                    await Task.Delay(50, cts);
+                    await Task.Delay(50, cancellationToken);
                     continue;
                 }
                 try
@@ -122,7 +122,7 @@ namespace RoboCylinderManager.Client
                 }
                 try
                 {
-                    await Task.Delay(5000, cts);
+                    await Task.Delay(5000, cancellationToken);
                 }
                 catch (TaskCanceledException)
                 {

@@ -65,7 +65,7 @@ namespace RoboCylinderManager.Client
         }
 
 
-        async private Task<string> TrySendReceiveAsync(string txString, int txLength, int timeoutMs = 1000, int retries = 3)
+        async private Task<string> TrySendReceiveAsync(string txString, int rxLength, int timeoutMs = 1000, int retries = 3)
         {
             // Only timeouts are retried, each after a reconnect; other exceptions propagate at
             // once.
@@ -74,7 +74,7 @@ namespace RoboCylinderManager.Client
                 try
                 {
                     await SendStringAsync(txString);
-                    return await ReadStringAsync(txLength, timeoutMs);
+                    return await ReadStringAsync(rxLength, timeoutMs);
                 }
                 catch (TimeoutException ex)
                 {

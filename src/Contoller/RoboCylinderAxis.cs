@@ -43,12 +43,12 @@ namespace RoboCylinderManager.Contoller
 
         private readonly int axisNumber;
 
-        public RoboCylinderAxis(RobotClient client, int AxisNumber)
+        public RoboCylinderAxis(RobotClient client, int axisIndex)
         {
             this.robotClient = client;
             // Callers pass a zero-based index but the controller addresses axes from 1, so index 0
             // becomes axis 1. Address 0 is used by the controller for all-axes commands.
-            axisNumber = AxisNumber + 1;
+            axisNumber = axisIndex + 1;
         }
 
         public async Task GoHome()

@@ -48,23 +48,23 @@ internal static class RegisterManipulator
 
     public static async Task SetCoilAsync(RobotClient robotClient, int axisNumber, RegisterAddress addr, bool receive = true)
     {
-        var querySring = Modbus.MakeWriteCoilQuery(axisNumber, addr, Register.SET);
-        if (receive) await robotClient.SendReceiveStringAsync(querySring);
-        else await robotClient.SendStringAsync(querySring);
+        var queryString = Modbus.MakeWriteCoilQuery(axisNumber, addr, Register.SET);
+        if (receive) await robotClient.SendReceiveStringAsync(queryString);
+        else await robotClient.SendStringAsync(queryString);
     }
 
     public static async Task UnsetCoilAsync(RobotClient robotClient, int axisNumber, RegisterAddress addr, bool receive = true)
     {
-        var querySring = Modbus.MakeWriteCoilQuery(axisNumber, addr, Register.UNSET);
-        if(receive) await robotClient.SendReceiveStringAsync(querySring);
-        else await robotClient.SendStringAsync(querySring);
+        var queryString = Modbus.MakeWriteCoilQuery(axisNumber, addr, Register.UNSET);
+        if(receive) await robotClient.SendReceiveStringAsync(queryString);
+        else await robotClient.SendStringAsync(queryString);
     }
 
     public static async Task WriteRegAsync(RobotClient robotClient, int axisNumber, RegisterAddress addr, int data, bool receive = true)
     {
-        var querySring = Modbus.MakeWriteRegQuery(axisNumber, addr, data);
-        if (receive) await robotClient.SendReceiveStringAsync(querySring);
-        else await robotClient.SendStringAsync(querySring);
+        var queryString = Modbus.MakeWriteRegQuery(axisNumber, addr, data);
+        if (receive) await robotClient.SendReceiveStringAsync(queryString);
+        else await robotClient.SendStringAsync(queryString);
     }
 
     /// <summary>
