@@ -141,7 +141,6 @@ namespace RoboCylinderManager.Client
                 Serilog.Log.Error("Connection to {Target} Lost.", target);
                 throw new SocketException();
             }
-            return;
         }
 
         async private Task TryTcpConnectAsync(CancellationTokenSource cts)

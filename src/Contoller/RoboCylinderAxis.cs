@@ -134,7 +134,7 @@ namespace RoboCylinderManager.Contoller
         public async Task<bool> IsHome()
         {
             await ReadStatusAsync();
-            return BitManipulator.ReadBit(DSS1, 04);
+            return BitManipulator.ReadBit(DSS1, 4);
         }
 
         /// <summary>

@@ -16,8 +16,7 @@ public static class BitManipulator
         {
             throw new InvalidDataException("Bit numbers can not be negative");
         }
-        bool retVal = (reg >> bitNumber & 1) != 0;
-        return retVal;
+        return (reg >> bitNumber & 1) != 0;
     }
 
     /// <summary>
@@ -25,8 +24,7 @@ public static class BitManipulator
     /// </summary>
     public static int SetBit(int regValue, int bitNumber, bool value)
     {
-        int retReg = value ? (regValue | (1 << bitNumber)) : (regValue & ~(1 << bitNumber));
-        return retReg;
+        return value ? (regValue | (1 << bitNumber)) : (regValue & ~(1 << bitNumber));
     }
 
     /// <summary>

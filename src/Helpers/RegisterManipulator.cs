@@ -83,8 +83,7 @@ internal static class RegisterManipulator
 
         for(int i = 0; i < numberOfRegs; i++)
         {
-            string temp = res.AsSpan(i * 4, 4).ToString();
-            regs[i] = Convert.ToInt32(temp, 16);
+            regs[i] = Convert.ToInt32(res.AsSpan(i * 4, 4).ToString(), 16);
         }
 
         return regs;
@@ -103,8 +102,6 @@ internal static class RegisterManipulator
         // Expects 2 LRC chars plus the header plus the data. Example: 2 registers gives 2+7+8=17
         // characters. The 500 and 3 arguments are passed to the client as given.
         string response = await robotClient.SendReceiveStringAsync(queryString, 2 + dataOffset + dataLength, 500, 3);
-
-        Modbus.CheckLRC(response);
 
         if (!Modbus.CheckLRC(response))
         {

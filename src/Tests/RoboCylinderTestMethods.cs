@@ -41,7 +41,6 @@ public class RoboCylinderTestMethods : TestMethodPackageBase
 
         try
         {
-
             // Example: Position 25 is sent as 2500. The limit check that raises
             // RoboCylinderOutOfRangeException happens inside MoveAxisAsync.
             TestManagerAsync.RunSync(() => device.MoveAxisAsync(axisAddr, position * 100));
@@ -59,6 +58,6 @@ public class RoboCylinderTestMethods : TestMethodPackageBase
             return StepExecutionResult.CreateFailedResult("Failed to move robot axis");
         }
 
-            return StepExecutionResult.CreatePassedResult("");
+        return StepExecutionResult.CreatePassedResult("");
     }
 }

@@ -16,12 +16,10 @@ public class Modbus
         int sum = 0;
         for (int i = 0; i < query.Length; i += 2)
         {
-            string temp = query.AsSpan(i, 2).ToString();
-            sum += Convert.ToInt32(temp, 16);
+            sum += Convert.ToInt32(query.AsSpan(i, 2).ToString(), 16);
         }
         sum = 256 - sum;
-        int lrc = sum & 0xff;
-        return lrc.ToString("X2");
+        return (sum & 0xff).ToString("X2");
     }
 
     /// <summary>
@@ -83,7 +81,7 @@ public class Modbus
             .Append(pushPercentage.ToString("X4"))
             .Append(((int)controlFlag).ToString("X4"));
 
-        Console.WriteLine($"Moving axis {axis} {sb.ToString()}");
+        Console.WriteLine($"Moving axis {axis} {sb}");
 
         return MakeQuery(axis, FunctionCode.MULTIWRITE.Ascii(), sb.ToString());
     }
@@ -100,13 +98,12 @@ public class Modbus
         }
 
         StringBuilder sb = new StringBuilder();
-        string beginning = ":";
 
         sb.Append(axis.ToString("X2")).Append(FC).Append(data);
         // LRC covers the axis, FC and data only, so it is computed before ':' and CRLF are added.
         string lrc = MakeLRC(sb.ToString());
         
-        sb.Insert(0, beginning).Append(lrc).Append("\r\n");
+        sb.Insert(0, ':').Append(lrc).Append("\r\n");
         return sb.ToString();
     }
 }
