@@ -4,7 +4,6 @@ using RoboCylinderManager.Enums;
 using RoboCylinderManager.Helpers;
 using Serilog;
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;

@@ -6,7 +6,6 @@ using RoboCylinderManager.Helpers;
 using RoboCylinderManager.Models.Exceptions;
 using Serilog;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;

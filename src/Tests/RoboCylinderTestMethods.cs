@@ -4,7 +4,6 @@ using IDEA.TestExecutive.Core.Interfaces;
 using IDEA.TestExecutive.Core.Models;
 using IDEA.TestExecutive.Core.Models.Tests;
 using IDEA.TestExecutive.Tests.Helpers;
-using RoboCylinderManager.Enums;
 using RoboCylinderManager.Models.Exceptions;
 using RoboCylinderManager.Services;
 using System;
